@@ -155,7 +155,7 @@ namespace SelfUpdate.Updater
         /// Turns a "check" or "update" click into a request for the updater. A given
         /// <paramref name="version"/> must be a valid version.
         /// </summary>
-        public SubmitResult Submit(string action, string? version)
+        public SubmitResult Submit(string action, string? version = null)
         {
             version = string.IsNullOrWhiteSpace(version) ? null : version.Trim();
 

@@ -1,7 +1,7 @@
 using SelfUpdate.Licensing;
 using SelfUpdate.Localization;
 
-namespace SelfUpdate.Jellyfin;
+namespace SelfUpdate.Licensing;
 
 /// <summary>
 /// Stratul licențierii pentru acțiunile plugin-ului de pe server:
