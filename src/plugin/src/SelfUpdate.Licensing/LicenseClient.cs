@@ -150,10 +150,11 @@ public sealed class LicenseClient
     {
         if (string.IsNullOrWhiteSpace(key))
             return Outcome("none", L.T("Introdu cheia de licență.", "Enter the licence key."));
-        var (outcome, _) = await CallAsync("activate", new JsonObject { ["key"] = key.Trim() }, ct).ConfigureAwait(false);
+        key = key.Trim();
+        var (outcome, _) = await CallAsync("activate", new JsonObject { ["key"] = key }, ct).ConfigureAwait(false);
         if (outcome == "ok")
         {
-            State.LicenseKey = key.Trim();
+            State.LicenseKey = key;
             Save();
         }
 
