@@ -29,8 +29,9 @@ public static class Program
         var root = Path.GetFullPath(builder.Configuration["datadir"] ?? Path.Combine(builder.Environment.ContentRootPath, "jellyfin"));
         var log = Path.Combine(root, "log");
         var plugins = Path.Combine(root, "plugins");
+        var configurations = Path.Combine(plugins, "configurations");
         var data = Path.Combine(root, "data");
-        foreach (var folder in new[] { log, Path.Combine(plugins, "configurations"), data })
+        foreach (var folder in new[] { log, configurations, data })
             Directory.CreateDirectory(folder);
 
         const string format = "[{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz}] [{Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}";
@@ -50,7 +51,7 @@ public static class Program
             ["DataPath"] = _ => data,
             ["LogDirectoryPath"] = _ => log,
             ["PluginsPath"] = _ => plugins,
-            ["PluginConfigurationsPath"] = _ => Path.Combine(plugins, "configurations"),
+            ["PluginConfigurationsPath"] = _ => configurations,
         });
         var appHost = Stand.For<IServerApplicationHost>(new()
         {

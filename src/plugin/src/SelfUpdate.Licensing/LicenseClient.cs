@@ -124,7 +124,7 @@ public sealed class LicenseClient
     public string? LimitedCause => Mode switch
     {
         LicenseMode.Trial or LicenseMode.Active or LicenseMode.PastDue => null,
-        LicenseMode.None => L.T("Nicio licență nu este activată pe acest server.", "No licence is activated on this server."),
+        LicenseMode.None => NoLicence,
         LicenseMode.Pending => L.T("Licența așteaptă încheierea comenzii sau a perioadei de probă.",
             "The licence is waiting for the checkout or trial to complete."),
         LicenseMode.Locked => L.T("Licența nu acoperă versiunea plugin-ului care rulează.",
@@ -265,7 +265,9 @@ public sealed class LicenseClient
         return outcome;
     }
 
-    private string NoKey() => Outcome("none", L.T("Nicio licență nu este activată pe acest server.", "No licence is activated on this server."));
+    private static string NoLicence => L.T("Nicio licență nu este activată pe acest server.", "No licence is activated on this server.");
+
+    private string NoKey() => Outcome("none", NoLicence);
 
     private async Task<string> CheckAsync(string purpose, CancellationToken ct)
     {
