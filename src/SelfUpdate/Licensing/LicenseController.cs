@@ -167,7 +167,6 @@ namespace SelfUpdate.Licensing
         [HttpGet("License/Status")]
         public object GetLicenseStatus([FromQuery] GetLicenseStatus request)
         {
-            request ??= new GetLicenseStatus();
             return Status(null);
         }
 
@@ -209,42 +208,36 @@ namespace SelfUpdate.Licensing
         [HttpPost("License/Check")]
         public async Task<object> PostLicenseCheck([FromBody] PostLicenseCheck request)
         {
-            request ??= new PostLicenseCheck();
             return Status(await Client.ManualCheckAsync(CancellationToken.None).ConfigureAwait(false));
         }
 
         [HttpPost("License/Deactivate")]
         public async Task<object> PostLicenseDeactivate([FromBody] PostLicenseDeactivate request)
         {
-            request ??= new PostLicenseDeactivate();
             return Status(await Client.DeactivateAsync(CancellationToken.None).ConfigureAwait(false));
         }
 
         [HttpPost("License/Claim")]
         public async Task<object> PostLicenseClaim([FromBody] PostLicenseClaim request)
         {
-            request ??= new PostLicenseClaim();
             return Status(await Client.ClaimAsync(CancellationToken.None).ConfigureAwait(false));
         }
 
         [HttpPost("License/Rollback")]
         public async Task<object> PostLicenseRollback([FromBody] PostLicenseRollback request)
         {
-            request ??= new PostLicenseRollback();
             return Status(await Client.RollbackAsync(CancellationToken.None).ConfigureAwait(false));
         }
 
         [HttpPost("License/Update")]
         public async Task<object> PostLicenseUpdate([FromBody] PostLicenseUpdate request)
         {
-            request ??= new PostLicenseUpdate();
             return Status(await Client.UpdateAsync(CancellationToken.None).ConfigureAwait(false));
         }
 
         [HttpPost("License/Forget")]
         public object PostLicenseForget([FromBody] PostLicenseForget request)
         {
-            request ??= new PostLicenseForget();
             Client.Forget();
             return Status("forgotten");
         }
