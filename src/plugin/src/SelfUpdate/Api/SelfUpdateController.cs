@@ -27,14 +27,14 @@ public sealed class SelfUpdateStatusDto
     public string? ServerVersion { get; set; }
     /// <summary>Actualizatorul taldero e instalat?</summary>
     public bool UpdaterInstalled { get; set; }
-    /// <summary>updater.sh e prezent?</summary>
+    /// <summary>update.sh e prezent?</summary>
     public bool ScriptPresent { get; set; }
     /// <summary>Scrierea e posibilă în directorul taldero?</summary>
     public bool DirectoryWritable { get; set; }
 
     /// <summary>Status-ul curent (din status.json).</summary>
     public UpdateStatus? Status { get; set; }
-    /// <summary>Ultima verificare (din last-check.json).</summary>
+    /// <summary>Ultima verificare (din lastcheck.json).</summary>
     public UpdateStatus? LastCheck { get; set; }
 
     /// <summary>status.json există?</summary>
@@ -49,7 +49,7 @@ public sealed class SelfUpdateStatusDto
     /// <summary>O cerere recentă așteaptă să fie preluată.</summary>
     public bool RequestPending { get; set; }
 
-    /// <summary>Why plugin is limited (F9.4): "expired"/"no_key"/"server_error".</summary>
+    /// <summary>Why plugin is limited: "expired"/"no_key"/"server_error".</summary>
     public string LicenseReason { get; set; } = string.Empty;
     public bool AllowsFull { get; set; }
 
