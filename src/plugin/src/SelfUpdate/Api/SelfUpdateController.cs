@@ -1,4 +1,3 @@
-using MediaBrowser.Common;
 using MediaBrowser.Controller;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

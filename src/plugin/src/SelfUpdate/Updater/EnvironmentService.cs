@@ -1,6 +1,5 @@
 using System.Text.Json;
 
-using SelfUpdate.Licensing;
 namespace SelfUpdate.Updater;
 
 /// <summary>
