@@ -171,7 +171,7 @@ namespace SelfUpdate.Updater
 
             // Forced: a newly installed updater must be picked up by this very click.
             var environment = Environment(refresh: true);
-            if (environment.Kind == "jellyfin")
+            if (environment.Kind == EnvironmentKinds.Jellyfin)
             {
                 return SubmitResult.Fail(L.T(
                     "Acest server rulează Jellyfin oficial: actualizarea din interfață funcționează doar pe taldero Server.",
